@@ -1,0 +1,32 @@
+/*
+ * Follows a log file and returns only the text appended since the previous read, beginning after
+ * whatever existed at construction.
+ */
+using System;
+using System.IO;
+using System.Text;
+
+internal sealed class SteamLogTail {
+  readonly string path; long position; bool present; DateTime created;
+  public SteamLogTail(string filename) { path = filename;
+    FileInfo existing = new FileInfo(path);
+    if (existing.Exists) { position = existing.Length; present = true; created = existing.CreationTimeUtc; } }
+  /// <summary>
+  /// Starts again from 0 when the creation time changes or the file shrinks, returns at most 65536
+  /// bytes per call and gives "" when the file is missing or locked.
+  /// </summary>
+  public string Read() {
+    try {
+      using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) {
+        DateTime current = File.GetCreationTimeUtc(path);
+        if (present && current != created || stream.Length < position) position = 0;
+        present = true; created = current;
+        if (stream.Length <= position) return "";
+        stream.Position = position;
+        byte[] bytes = new byte[(int)Math.Min(65536, stream.Length - position)];
+        int count = stream.Read(bytes, 0, bytes.Length);
+        position = stream.Position; return Encoding.UTF8.GetString(bytes, 0, count);
+      }
+    } catch (IOException) { return ""; } catch (UnauthorizedAccessException) { return ""; }
+  }
+}
