@@ -442,7 +442,7 @@ internal class Studio : Form
                     {
                         if (act == "save") { vault.Save(data, true); return vault.State(); }
                         if (act == "validate") { return vault.Validate(data, false); }
-                        return vault.Snapshot(data, false);
+                        return vault.Snapshot(data, false, "");
                     }); break;
                 case "state": result = vault.State(); break;
                 case "update-status": result = Releases.Status(); break;

@@ -321,7 +321,7 @@ internal class Vault
             var dir = pending.Pop();
             // The root gives an empty relative path, so the first CreateDirectory makes into
             // itself.
-            var relative = dir.Substring(from.Length).TrimStart('\\');
+            var relative = dir.Substring(from.Length).TrimStart(Path.DirectorySeparatorChar);
             if (into != null) Directory.CreateDirectory(Path.Combine(into, relative));
             foreach (var entry in Directory.EnumerateFileSystemEntries(dir))
             {
