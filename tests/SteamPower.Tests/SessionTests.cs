@@ -34,6 +34,15 @@ public class SessionTests
         Until(() => wanted.Contains(phase = Program.GetString(login.State(), "phase")));
         return phase;
     }
+    /// <summary>A fresh workbench on the stand-in engine, with alice's password saved.</summary>
+    static Vault Prepared(out string engine)
+    {
+        engine = Engine();
+        Vault vault = Workbench.Open();
+        vault.prefs["steamcmd"] = engine;
+        Services.SavePassword("alice", Program.Utf8.GetBytes("pw-alice"));
+        return vault;
+    }
     /// <summary>Runs the upload as Studio does and polls as its timer does, until the record ends.</summary>
     static Dictionary<string, object> Upload(Vault vault, Dictionary<string, object> project, SteamLogin login)
     {
@@ -114,10 +123,8 @@ public class SessionTests
     [Fact]
     public async Task UploadsCreateThenUpdateThenMetadataSync()
     {
-        string dir = Workbench.Folder(), engine = Engine();
-        Vault vault = Workbench.Open();
-        vault.prefs["steamcmd"] = engine;
-        Services.SavePassword("alice", Program.Utf8.GetBytes("pw-alice"));
+        string dir = Workbench.Folder(), engine;
+        Vault vault = Prepared(out engine);
         var login = new SteamLogin(engine, "alice", true, !Services.HasPassword("alice"));
         var project = Workbench.Project(Workbench.Windows(Workbench.Content(dir)), Workbench.Png(dir));
         var created = Upload(vault, project, login);
@@ -146,10 +153,8 @@ public class SessionTests
     [Fact]
     public async Task ErrorReplyGivesErrorRecord()
     {
-        string dir = Workbench.Folder(), engine = Engine();
-        Vault vault = Workbench.Open();
-        vault.prefs["steamcmd"] = engine;
-        Services.SavePassword("alice", Program.Utf8.GetBytes("pw-alice"));
+        string dir = Workbench.Folder(), engine;
+        Vault vault = Prepared(out engine);
         var login = new SteamLogin(engine, "alice", false, false);
         var project = Workbench.Project(Workbench.Windows(Workbench.Content(dir)), Workbench.Png(dir));
         project["publishedId"] = "3000000001";
@@ -163,10 +168,8 @@ public class SessionTests
     [Fact]
     public async Task EndingTheWaitLeavesUnknownRecordThatBlocksAnotherCreate()
     {
-        string dir = Workbench.Folder(), engine = Engine();
-        Vault vault = Workbench.Open();
-        vault.prefs["steamcmd"] = engine;
-        Services.SavePassword("alice", Program.Utf8.GetBytes("pw-alice"));
+        string dir = Workbench.Folder(), engine;
+        Vault vault = Prepared(out engine);
         string content = Workbench.Content(dir);
         File.WriteAllBytes(Path.Combine(content, "big.bin"), new byte[3000000]);
         var login = new SteamLogin(engine, "alice", false, false);
