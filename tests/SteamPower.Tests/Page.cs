@@ -5,6 +5,8 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -16,7 +18,9 @@ static class Page
 {
     static string Address;
     static Thread ui;
-    static int seq, starts;
+    static readonly System.Collections.Concurrent.BlockingCollection<bool> starts = new System.Collections.Concurrent.BlockingCollection<bool>();
+    static readonly ManualResetEventSlim stopped = new ManualResetEventSlim(true);
+    static int seq, launches;
     public static readonly List<Dictionary<string, object>> Events = new List<Dictionary<string, object>>();
     /// <summary>Opens a fresh Data folder through Program.Main and waits for the page.</summary>
     public static Vault Start(Action<Vault> prepare = null)
@@ -25,16 +29,40 @@ static class Page
         prepare?.Invoke(vault);
         Events.Clear();
         // Each start takes a port of its own, so no reply can come from a window already closed.
-        string port = (18750 + starts++).ToString();
-        Environment.SetEnvironmentVariable("STEAMPOWER_PAGE_PORT", port);
-        Address = "http://127.0.0.1:" + port + "/";
-        ui = new Thread(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] }));
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.IsBackground = true;
-        ui.Start();
-        for (DateTime until = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(200))
+        int port = 18750 + launches++;
+        Environment.SetEnvironmentVariable("STEAMPOWER_PAGE_PORT", port.ToString());
+        // One UI thread runs every start: Mono's WinForms posts await continuations to the first
+        // thread that ran a message loop.
+        if (ui == null)
         {
-            try { if (Get("").Contains("chrome.webview")) return vault; }
+            ui = new Thread(() => { foreach (bool start in starts.GetConsumingEnumerable()) try { typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] }); } finally { stopped.Set(); } });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+        }
+        stopped.Reset();
+        starts.Add(true);
+        Attach(port);
+        return vault;
+    }
+    /// <summary>Runs the program installed in root as a process of its own, as a user starts it.</summary>
+    public static Process Launch(string root, int port)
+    {
+        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(root, Releases.AppName) + "\"") { UseShellExecute = false, WorkingDirectory = root };
+        start.EnvironmentVariables["STEAMPOWER_PAGE_PORT"] = port.ToString();
+        // Mono loads Studio's field types with Main, so the update helper finds them through MONO_PATH.
+        start.EnvironmentVariables["MONO_PATH"] = root;
+        Process program = Process.Start(start);
+        Attach(port);
+        return program;
+    }
+    /// <summary>Waits for the page on the port and talks to it from then on.</summary>
+    public static void Attach(int port, int seconds = 30)
+    {
+        Address = "http://127.0.0.1:" + port + "/";
+        for (DateTime until = DateTime.UtcNow.AddSeconds(seconds); ; Thread.Sleep(200))
+        {
+            try { if (Get("").Contains("chrome.webview")) return; }
             catch (WebException) { if (DateTime.UtcNow > until) throw; }
         }
     }
@@ -72,6 +100,6 @@ static class Page
     {
         Form studio = Window(typeof(Studio));
         if (studio != null) studio.BeginInvoke(new Action(studio.Close));
-        return ui.Join(wait);
+        return stopped.Wait(wait);
     }
 }

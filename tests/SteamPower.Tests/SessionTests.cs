@@ -16,10 +16,8 @@ public class SessionTests
     /// <summary>A copy of the SteamCMD stand-in with two accounts, bob's behind Steam Guard.</summary>
     static string Engine()
     {
-        string stubs = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(stubs, "stubs", "steamcmd"))) stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
         string engine = Path.Combine(Workbench.Folder(), "steamcmd.exe");
-        File.Copy(Path.Combine(stubs, "stubs", "steamcmd", "steamcmd.exe"), engine);
+        File.Copy(Path.Combine(Workbench.Stubs(), "steamcmd", "steamcmd.exe"), engine);
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(engine), "accounts.json"), "{\"alice\": {\"password\": \"pw-alice\"}, \"bob\": {\"password\": \"pw-bob\", \"guard\": \"G7K2Q\"}}");
         return engine;
     }

@@ -13,6 +13,24 @@ using System.IO;
 
 static class Workbench
 {
+    /// <summary>The checkout's stubs/ folder, found above the test's own.</summary>
+    public static string Stubs()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "stubs", "steamcmd"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+        return Path.Combine(dir, "stubs");
+    }
+    /// <summary>Starts a stand-in server from stubs/ and waits until its port answers.</summary>
+    public static System.Diagnostics.Process Serve(string script, params string[] args)
+    {
+        var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", "\"" + Path.Combine(Stubs(), script) + "\" " + string.Join(" ", args)) { UseShellExecute = false });
+        int port = int.Parse(args[args.Length - 1]);
+        for (DateTime until = DateTime.UtcNow.AddSeconds(20); ; System.Threading.Thread.Sleep(100))
+        {
+            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) return server; }
+            catch (System.Net.Sockets.SocketException) { if (DateTime.UtcNow > until || server.HasExited) throw; }
+        }
+    }
     public static string Folder()
     {
         string dir = Path.Combine(Path.GetTempPath(), "steam-power-test", Guid.NewGuid().ToString("N"));
