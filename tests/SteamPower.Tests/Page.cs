@@ -102,4 +102,10 @@ static class Page
         if (studio != null) studio.BeginInvoke(new Action(studio.Close));
         return stopped.Wait(wait);
     }
+    /// <summary>Presses keys on the program's display, as a user does, after a pause for its dialog to open.</summary>
+    public static void Keys(int pause, params string[] args)
+    {
+        Thread.Sleep(pause);
+        Process.Start(new ProcessStartInfo("xdotool", string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false }).WaitForExit();
+    }
 }

@@ -41,6 +41,13 @@ public class StudioTests
             Page.Call("settings", Program.DictionaryOf("theme", "ember"));
             Assert.Equal("ember", Program.GetString(new Vault(Program.Data).prefs, "theme"));
             Assert.Equal(false, new Vault(Program.Data).prefs["showSamples"]);
+            string engine = Path.Combine(Workbench.Folder(), "steamcmd.exe");
+            File.WriteAllText(engine, "");
+            var chosen = (Dictionary<string, object>)Page.Call("settings", Program.DictionaryOf("steamcmd", engine))["result"];
+            Assert.Equal("manual", ((Dictionary<string, object>)chosen["settings"])["engineMode"]);
+            Assert.Equal(true, chosen["steamOk"]);
+            var cleared = (Dictionary<string, object>)Page.Call("settings", Program.DictionaryOf("steamcmd", ""))["result"];
+            Assert.Equal("disabled", ((Dictionary<string, object>)cleared["settings"])["engineMode"]);
             Assert.Equal("未知操作。", Page.Call("dance", new Dictionary<string, object>())["error"]);
         }
         finally { Page.Close(); }
@@ -75,5 +82,25 @@ public class StudioTests
         }
         finally { Assert.True(Page.Close()); }
         Assert.Equal("3001234567", new Vault(Program.Data).Project(project)["publishedId"]);
+    }
+
+    [Fact]
+    public void PickGivesChosenFileAndOpenRefusesMissingTargets()
+    {
+        string preview = Workbench.Png(Workbench.Folder());
+        Page.Start();
+        try
+        {
+            // The user types the file's path into the dialog and presses Return.
+            var picked = System.Threading.Tasks.Task.Run(() => Page.Call("pick", Program.DictionaryOf("kind", "preview", "initial", "")));
+            Page.Keys(3000, "type", "--delay", "20", preview);
+            Page.Keys(0, "key", "Return");
+            Assert.Equal(preview, picked.Result["result"]);
+            Assert.Equal("", Page.Call("pick", Program.DictionaryOf("kind", "other", "initial", ""))["result"]);
+            Assert.Equal("留存目录不存在，可能已移动。", Page.Call("open", Program.DictionaryOf("kind", "job", "value", Guid.NewGuid().ToString("N")))["error"]);
+            Assert.Equal("请填写有效的 Workshop ID。", Page.Call("open", Program.DictionaryOf("kind", "item", "value", "12ab"))["error"]);
+            Assert.Equal("未知目标。", Page.Call("open", Program.DictionaryOf("kind", "elsewhere", "value", ""))["error"]);
+        }
+        finally { Page.Close(); }
     }
 }

@@ -145,9 +145,9 @@ public class UpdateTests
             {
                 // The user picks the package in the file dialog and confirms with Yes, not the default No.
                 var reply = System.Threading.Tasks.Task.Run(() => Page.Call("update-local", new Dictionary<string, object>()));
-                Keys(3000, "type", "--delay", "20", newer);
-                Keys(0, "key", "Return");
-                Keys(3000, "key", "shift+Tab", "Return");
+                Page.Keys(3000, "type", "--delay", "20", newer);
+                Page.Keys(0, "key", "Return");
+                Page.Keys(3000, "key", "shift+Tab", "Return");
                 Assert.Equal(true, ((Dictionary<string, object>)reply.Result["result"])["restarting"]);
                 Assert.True(program.WaitForExit(20000));
                 Page.Attach(18791, 90);
@@ -171,11 +171,5 @@ public class UpdateTests
     {
         if (!program.HasExited) program.Kill();
         Process.Start("pkill", "-f \"" + root + "\"").WaitForExit();
-    }
-    /// <summary>Presses keys on the program's display, after a pause for its dialog to open.</summary>
-    static void Keys(int pause, params string[] args)
-    {
-        System.Threading.Thread.Sleep(pause);
-        Process.Start(new ProcessStartInfo("xdotool", string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false }).WaitForExit();
     }
 }
