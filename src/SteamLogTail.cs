@@ -8,18 +8,21 @@ using System.Text;
 
 internal sealed class SteamLogTail {
   readonly string path; long position; bool present; DateTime created;
+  // Only Windows keeps a file's creation time; Mono elsewhere reports its last change there, which
+  // every appended line moves.
+  static readonly bool KeepsCreation = Environment.OSVersion.Platform == PlatformID.Win32NT;
   public SteamLogTail(string filename) { path = filename;
     FileInfo existing = new FileInfo(path);
     if (existing.Exists) { position = existing.Length; present = true; created = existing.CreationTimeUtc; } }
   /// <summary>
-  /// Starts again from 0 when the creation time changes or the file shrinks, returns at most 65536
-  /// bytes per call and gives "" when the file is missing or locked.
+  /// Starts again from 0 when the file shrinks or, where creation times are kept, the creation time
+  /// changes; returns at most 65536 bytes per call and gives "" when the file is missing or locked.
   /// </summary>
   public string Read() {
     try {
       using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) {
         DateTime current = File.GetCreationTimeUtc(path);
-        if (present && current != created || stream.Length < position) position = 0;
+        if (present && current != created && KeepsCreation || stream.Length < position) position = 0;
         present = true; created = current;
         if (stream.Length <= position) return "";
         stream.Position = position;

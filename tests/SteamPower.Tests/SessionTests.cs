@@ -85,8 +85,10 @@ public class SessionTests
     [Fact]
     public async Task WrongPasswordFailsAndSavedOneIsTriedOnce()
     {
+        // One engine folder throughout, as the managed one is kept: its logs hold the earlier failures.
         Workbench.Open();
-        var login = new SteamLogin(Engine(), "alice", false, false);
+        string engine = Engine();
+        var login = new SteamLogin(engine, "alice", false, false);
         Phase(login, "password");
         login.Send("wrong", true);
         Assert.Equal("failed", Phase(login, "failed", "connected"));
@@ -94,12 +96,12 @@ public class SessionTests
         Assert.False(Services.HasPassword("alice"));
 
         Services.SavePassword("alice", Program.Utf8.GetBytes("stale"));
-        login = new SteamLogin(Engine(), "alice", false, false);
+        login = new SteamLogin(engine, "alice", false, false);
         Assert.Equal("failed", Phase(login, "failed", "connected"));
         await login.StopAsync();
 
         Services.SavePassword("alice", Program.Utf8.GetBytes("pw-alice"));
-        login = new SteamLogin(Engine(), "alice", false, false);
+        login = new SteamLogin(engine, "alice", false, false);
         Phase(login, "connected");
         await login.StopAsync();
     }
@@ -160,6 +162,9 @@ public class SessionTests
         Assert.Equal("error", record["status"]);
         Assert.Equal("SteamCMD 报告本次提交失败，请检查终端和工坊。", record["result"]);
         Assert.Equal("error", vault.projects[0]["lastStatus"]);
+        // The same session's next upload is judged by its own log lines, not the earlier ERROR!.
+        project = new Dictionary<string, object>(vault.projects[0]) { ["publishedId"] = "" };
+        Assert.Equal("success", Upload(vault, project, login)["status"]);
         await login.StopAsync();
     }
 
