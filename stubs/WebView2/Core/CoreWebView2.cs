@@ -3,7 +3,7 @@
  * workbench uses. NavigateToString serves the page to a browser on 127.0.0.1 (port from
  * STEAMPOWER_PAGE_PORT, 8750 by default) with a small script that gives it window.chrome.webview:
  * postMessage reaches WebMessageReceived on the UI thread as JSON from "about:blank", and
- * PostWebMessageAsJson reaches the page's "message" event through a long poll.
+ * PostWebMessageAsJson reaches the page's "message" event through a long poll of the page served last.
  */
 using System;
 using System.Collections.Generic;
@@ -44,6 +44,7 @@ namespace Microsoft.Web.WebView2.Core
         readonly List<string> outbox = new List<string>();
         HttpListener listener;
         string page;
+        int served;
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested { add { } remove { } }
         public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested { add { } remove { } }
@@ -96,15 +97,18 @@ namespace Microsoft.Web.WebView2.Core
             }
             else if (path == "/poll")
             {
-                // Waits up to 20 s for messages, then hands over all that are queued as one array.
+                // Waits up to 20 s for messages, then hands over all that are queued as one array. A poll
+                // begun before the page was served again belongs to a page that is gone: it gets "[]" and
+                // leaves the queue to the newest page's poll.
                 lock (outbox)
                 {
+                    int seen = served;
                     if (outbox.Count == 0) Monitor.Wait(outbox, 20000);
-                    body = "[" + string.Join(",", outbox) + "]";
-                    outbox.Clear();
+                    body = "[]";
+                    if (seen == served) { body = "[" + string.Join(",", outbox) + "]"; outbox.Clear(); }
                 }
             }
-            else if (path == "/") { body = page; type = "text/html; charset=utf-8"; }
+            else if (path == "/") { lock (outbox) served++; body = page; type = "text/html; charset=utf-8"; }
             else context.Response.StatusCode = 404;
             byte[] bytes = Encoding.UTF8.GetBytes(body);
             context.Response.ContentType = type;
