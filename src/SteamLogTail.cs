@@ -8,6 +8,8 @@ using System.Text;
 
 internal sealed class SteamLogTail {
   readonly string path; long position; bool present; DateTime created;
+  // Keeps the bytes of a character split across two reads until the rest arrives.
+  readonly Decoder decoder = Encoding.UTF8.GetDecoder();
   // Only Windows keeps a file's creation time; Mono elsewhere reports its last change there, which
   // every appended line moves.
   static readonly bool KeepsCreation = Environment.OSVersion.Platform == PlatformID.Win32NT;
@@ -22,13 +24,14 @@ internal sealed class SteamLogTail {
     try {
       using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) {
         DateTime current = File.GetCreationTimeUtc(path);
-        if (present && current != created && KeepsCreation || stream.Length < position) position = 0;
+        if (present && current != created && KeepsCreation || stream.Length < position) { position = 0; decoder.Reset(); }
         present = true; created = current;
         if (stream.Length <= position) return "";
         stream.Position = position;
         byte[] bytes = new byte[(int)Math.Min(65536, stream.Length - position)];
         int count = stream.Read(bytes, 0, bytes.Length);
-        position = stream.Position; return Encoding.UTF8.GetString(bytes, 0, count);
+        position = stream.Position; char[] text = new char[decoder.GetCharCount(bytes, 0, count)];
+        return new string(text, 0, decoder.GetChars(bytes, 0, count, text, 0));
       }
     } catch (IOException) { return ""; } catch (UnauthorizedAccessException) { return ""; }
   }

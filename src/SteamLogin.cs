@@ -48,7 +48,7 @@ static readonly Regex Ready=new Regex(
 @"Waiting for user info[^\r\n]{0,65}(?:\r?\n(?:\[[^\r\n]{4,25}\]\s*)?)?\bOK\b|\bLogged in (?:OK|successfully)\b",
 RegexOptions.IgnoreCase);
 static readonly Regex LoginError=new Regex(
-@"\b(?:No Connection|Invalid Password|Account Logon Denied|Rate Limit Exceeded|Two.factor code mismatch|Invalid Login Auth Code|That Steam Guard code was invalid|Failed to (?:log on|login|connect)|logged off|disconnected from Steam|FAILED\s*\([^\r\n]{1,120}\))\b",
+@"\b(?:No Connection|Invalid Password|Account Logon Denied|Rate Limit Exceeded|Two.factor code mismatch|Invalid Login Auth Code|That Steam Guard code was invalid|Failed to (?:log on|login|connect)|logged off|disconnected from Steam)\b|\bFAILED\s*\([^\r\n]{1,120}\)",
 RegexOptions.IgnoreCase);
 static readonly Regex Success=new Regex(
 @"\bSuccess\s*!?[^\r\n]{0,90}\b(?:uploaded|updated|published)[^\r\n]{0,40}\b(?:workshop\s+)?item\b|\b(?:workshop\s+)?item\b[^\r\n]{0,90}\b(?:uploaded|updated|published)\s+successfully\b",
