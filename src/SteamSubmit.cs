@@ -6,14 +6,11 @@
  * with content and preview paths under that prefix and checks that they resolve. A marker file
  * records any mapped letter so Cleanup can remove it, including one left by an earlier run.
  */
-using Microsoft.Win32.SafeHandles;
 using System;
 using System.IO;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 
 internal sealed class SteamSubmit : IDisposable {
   /// <summary>

@@ -11,11 +11,8 @@ using Microsoft.Win32.SafeHandles;
 using System;
 using System.ComponentModel;
 using System.IO;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Text.RegularExpressions;
-using System.Windows.Forms;
 
 internal sealed class SteamTerminal : IDisposable {
   /// <summary>
