@@ -128,7 +128,7 @@ public string Account{get{return account;}}
 /// last submitted, clamped at 0, and is 0 before any submission.
 /// </summary>
 public Dictionary<string,object> State(){
-lock(gate)return Program.DictionaryOf(new object[]{"phase",phase,
+lock(gate)return Program.DictionaryOf("phase",phase,
 "active",!stopped&&!ended.Task.IsCompleted,
 "connected",confirmed&&!stopped&&terminal!=null&&
 terminal.Running,
@@ -138,7 +138,7 @@ terminal.Running,
 "update",update,
 "network",net,
 "elapsed",submitted==DateTime.MinValue?0:
-(int)Math.Max(0,(DateTime.UtcNow-submitted).TotalSeconds)});
+(int)Math.Max(0,(DateTime.UtcNow-submitted).TotalSeconds));
 }
 /// <summary>
 /// Accepts one job at a time and resets the per-job fields. The stage starts as "auth" until login
@@ -411,8 +411,8 @@ string uploadTail=workshop.Read();
 string depotTail=depot==null?"":depot.Read();
 publishLog=Append(publishLog,uploadTail);
 publishOutput=Append(publishOutput,delta);
-// Despite its name, this is true for any final outcome, failure patterns included.
-bool terminalSuccess=Published(publishLog)||
+// True for any final outcome, failure patterns included.
+bool outcome=Published(publishLog)||
 Published(publishOutput)||
 Failure.IsMatch(publishLog)||
 Failure.IsMatch(publishOutput);
@@ -423,7 +423,7 @@ Program.Id(Program.ReadId(upload.ResultPath));
 // The stage moves from sending to processing on progress text, an assigned item id for a new item,
 // an outcome, or a Capture code of 0 at least 250 ms after the command was issued.
 if(stage=="sending"&&(uploadProgress||itemAssigned||
-terminalSuccess||(code==0&&
+outcome||(code==0&&
 clock-issuedAt>=TimeSpan.FromMilliseconds(250))))
 {Progress("processing");lastProgress=clock;}
 if(stage=="processing"&&(uploadProgress||
@@ -432,7 +432,7 @@ if(now!=null&&delta.Length>0&&Prompt.IsMatch(now))
 returnedPrompt=true;
 // Result runs 950 ms after an outcome or a returned prompt so that late log lines can still be
 // read; an outcome at 10.000 s is handled at 10.950 s.
-if(stage=="processing"&&(terminalSuccess||returnedPrompt)&&
+if(stage=="processing"&&(outcome||returnedPrompt)&&
 doneAt==DateTime.MinValue)doneAt=clock.AddMilliseconds(950);
 if(doneAt!=DateTime.MinValue&&clock>=doneAt)Result();
 else if(stage=="sending"&&clock-issuedAt>=acceptLimit){
@@ -470,11 +470,11 @@ new SteamLogTail(Path.Combine(Path.GetDirectoryName(engine),
 dispatched=true;
 issuedAt=lastProgress=clock;
 returnedPrompt=false;
-string ignored;
+string snapshot;
 if(local.TrySend("workshop_build_item "+
 Program.Quote(upload.Argument),
-delegate(string x){return Prompt.IsMatch(x);},out ignored)){
-screen=ignored;Progress("sending");}
+delegate(string x){return Prompt.IsMatch(x);},out snapshot)){
+screen=snapshot;Progress("sending");}
 else{dispatched=false;workshop=depot=null;}
 }
 // If no usable prompt appears within 25 s of reaching ready, the job ends unsent.
@@ -555,7 +555,7 @@ void Progress(string next) {
     if (stage == next) return;
     stage = next;
     try {
-        Program.Write(Path.Combine(Dir, "progress.json"), Program.DictionaryOf(new object[] { "stage", next }));
+        Program.Write(Path.Combine(Dir, "progress.json"), Program.DictionaryOf("stage", next));
     } catch (IOException) {
     } catch (UnauthorizedAccessException) {
     }
@@ -566,9 +566,9 @@ void Progress(string next) {
 /// </summary>
 void Finish(bool ok,bool unknown,string message){
 try{
-Program.Write(Path.Combine(Dir,"result.json"),Program.DictionaryOf(new object[]{"status",ok?
+Program.Write(Path.Combine(Dir,"result.json"),Program.DictionaryOf("status",ok?
 "success":unknown?"unknown":"error","publishedId",SteamSubmit.ReadId(Dir),
-"result",message}));}catch{}
+"result",message));}catch{}
 finally{
 if(upload!=null)upload.Dispose();
 upload=null;
