@@ -45,9 +45,9 @@ internal class Vault
     {
         foreach (Dictionary<string, object> record in records)
         {
-            string i = Program.GetString(record, "id");
-            if (Program.Key(i))
-                SteamSubmit.Cleanup(JobDir(i));
+            string id = Program.GetString(record, "id");
+            if (Program.Key(id))
+                SteamSubmit.Cleanup(JobDir(id));
         }
     }
     public string DataPath => data;
@@ -168,8 +168,8 @@ internal class Vault
         // "4294967296" fails even though it has ten digits.
         if (appid.Length > 0 && (!System.Text.RegularExpressions.Regex.IsMatch(appid, @"\A[1-9][0-9]*\z") || !uint.TryParse(appid, out tmp) || tmp == 0))
             throw new ArgumentException("AppID 必须是有效的正整数。");
-        string pid = Text(p, "publishedId", 20);
-        if (pid.Length > 0 && !Program.Id(pid))
+        string publishedId = Text(p, "publishedId", 20);
+        if (publishedId.Length > 0 && !Program.Id(publishedId))
             throw new ArgumentException("Workshop ID 必须是有效的正整数；首次发布请留空。");
         // A value longer than one character throws; a single character other than 0 to 3 becomes
         // "2".
@@ -181,7 +181,7 @@ internal class Vault
         return Program.DictionaryOf(
             "id", id, "title", Text(p, "title", 128),
             "game", Text(p, "game", 100), "category", Text(p, "category", 64),
-            "appid", appid, "publishedId", pid, "visibility", visibility,
+            "appid", appid, "publishedId", publishedId, "visibility", visibility,
             "content", Text(p, "content", 1024).Trim('"'),
             "preview", Text(p, "preview", 1024).Trim('"'),
             "description", Text(p, "description", 8000, false),
@@ -484,11 +484,11 @@ internal class Vault
             foreach (string field in new[] { "game", "category", "content", "visibility", "note", "sync", "syncPreview" }) project[field] = Program.GetString(old, field);
         }
         Dictionary<string, object> saved = Save(project, false);
-        var publishId = Program.GetString(project, "publishedId");
+        var publishedId = Program.GetString(project, "publishedId");
         // The type is derived in order: not an upload gives archive, then metadata, then update
-        // when Program.Id accepts publishId, else create.
-        string type = !upload ? "archive" : metadataOnly ? "metadata" : Program.Id(publishId) ? "update" : "create";
-        var job = Program.DictionaryOf("id", id, "projectId", Program.GetString(saved, "id"), "title", Program.GetString(project, "title"), "category", Program.GetString(project, "category"), "appid", Program.GetString(project, "appid"), "publishedId", publishId, "note", metadataOnly ? "" : Program.GetString(project, "note"), "created", Program.Now(), "type", type, "status", upload ? "running" : "archived", "count", totals.Count, "bytes", totals.Bytes, "result", upload ? "已保存快照，正在准备提交。" : "完整内容快照已留存在本地。");
+        // when Program.Id accepts publishedId, else create.
+        string type = !upload ? "archive" : metadataOnly ? "metadata" : Program.Id(publishedId) ? "update" : "create";
+        var job = Program.DictionaryOf("id", id, "projectId", Program.GetString(saved, "id"), "title", Program.GetString(project, "title"), "category", Program.GetString(project, "category"), "appid", Program.GetString(project, "appid"), "publishedId", publishedId, "note", metadataOnly ? "" : Program.GetString(project, "note"), "created", Program.Now(), "type", type, "status", upload ? "running" : "archived", "count", totals.Count, "bytes", totals.Bytes, "result", upload ? "已保存快照，正在准备提交。" : "完整内容快照已留存在本地。");
         records.Insert(0, job);
         Persist();
         if (upload)
