@@ -100,10 +100,9 @@ internal class Studio : Form
                 // Stops early if the form is disposed or becomes minimized or maximized. The
                 // finally then restores the bounds only if the window is still normal.
                 if (IsDisposed || WindowState != FormWindowState.Normal) return;
-                double target = step;
                 // Each scale is capped by the ratio of the screen's working area to the full size,
                 // so no step grows beyond the screen.
-                double scale = Math.Min(target, Math.Min((double)Screen.FromRectangle(full).WorkingArea.Width / full.Width, (double)Screen.FromRectangle(full).WorkingArea.Height / full.Height));
+                double scale = Math.Min(step, Math.Min((double)Screen.FromRectangle(full).WorkingArea.Width / full.Width, (double)Screen.FromRectangle(full).WorkingArea.Height / full.Height));
                 int width = (int)(full.Width * scale), height = (int)(full.Height * scale);
                 SetBounds(full.Left + (full.Width - width) / 2, full.Top + (full.Height - height) / 2, width, height);
                 await Task.Delay(16);
@@ -423,12 +422,11 @@ internal class Studio : Form
                     // The account is remembered only if the session is connected at this moment.
                     if (remember && Program.GetBool(login.State(), "connected")) Services.Remember(account2);
                     {
-                        // current and name capture the session and account. A later reassignment
-                        // of login, for example by account-stop, then cannot change what the
-                        // worker snapshot uses.
+                        // current captures the session. A later reassignment of login, for
+                        // example by account-stop, then cannot change what the worker snapshot
+                        // uses.
                         SteamLogin current = login;
-                        string name = account2;
-                        result = await Task.Run<Dictionary<string, object>>(() => vault.Snapshot((Dictionary<string, object>)data["project"], true, name, current));
+                        result = await Task.Run<Dictionary<string, object>>(() => vault.Snapshot((Dictionary<string, object>)data["project"], true, account2, current));
                     }
                     break;
                 case "save":
@@ -487,24 +485,24 @@ internal class Studio : Form
     /// </summary>
     private void OpenTarget(string kind, string val)
     {
-        string url;
+        string target;
         switch (kind)
         {
-            case "data": url = Program.Data; break;
-            case "developer": url = "https://welrifen.example/"; break;
+            case "data": target = Program.Data; break;
+            case "developer": target = "https://welrifen.example/"; break;
             case "job":
-                url = vault.JobDir(val);
-                if (!Directory.Exists(url)) throw new ArgumentException("留存目录不存在，可能已移动。");
+                target = vault.JobDir(val);
+                if (!Directory.Exists(target)) throw new ArgumentException("留存目录不存在，可能已移动。");
                 break;
             case "item":
                 if (!Program.Id(val)) throw new ArgumentException("请填写有效的 Workshop ID。");
-                url = "https://steamcommunity.com/sharedfiles/filedetails/?id=" + val;
+                target = "https://steamcommunity.com/sharedfiles/filedetails/?id=" + val;
                 break;
-            case "terms": url = "https://steamcommunity.com/sharedfiles/workshoplegalagreement"; break;
-            case "docs": url = "https://partner.steamgames.com/doc/features/workshop/implementation#SteamCmd"; break;
-            case "download": url = "https://steamcdn-a.akamaihd.net/client/installer/steamcmd.zip"; break;
+            case "terms": target = "https://steamcommunity.com/sharedfiles/workshoplegalagreement"; break;
+            case "docs": target = "https://partner.steamgames.com/doc/features/workshop/implementation#SteamCmd"; break;
+            case "download": target = "https://steamcdn-a.akamaihd.net/client/installer/steamcmd.zip"; break;
             default: throw new ArgumentException("未知目标。");
         }
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = url, UseShellExecute = true });
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = target, UseShellExecute = true });
     }
 }
